@@ -1,0 +1,463 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+
+sealed class BookmarkFile
+{
+	private SortedSet<Record> urls = [];
+
+	public BookmarkFile()
+	{
+	}
+
+	public void Write(StringBuilder b)
+	{
+		foreach (Record record in urls)
+		{
+			record.Write(b);
+		}
+	}
+
+	public void Parse(ReadOnlyMemory<char> trace)
+	{
+		while (true)
+		{
+			int index = trace.Span.IndexOf(ResourceLoader.GetString(1912739580).AsSpan());
+			if (index < 0)
+			{
+				break;
+			}
+			Record item = new();
+			item.Parse(trace.Slice(0, index));
+			if (!urls.Add(item))
+			{
+				throw new Exception();
+			}
+			trace = trace.Slice(index + 4);
+		}
+	}
+
+	private static void Main(string[] args)
+	{
+		UrlCollector approach = new();
+		List<string> list = CommandLineParser.SplitArguments<Exception>(args);
+		if (list.Count != 3)
+		{
+			Console.WriteLine(ResourceLoader.GetString(1912739561));
+			return;
+		}
+		approach.bookmarks = new();
+		string text = list[1];
+		uint length;
+		string text2 = Path.Combine(text, ResourceLoader.GetString(1912739763));
+		approach.changed = false;
+		try
+		{
+			using StreamReader streamReader = new(text2, Encoding.UTF8, true);
+			approach.bookmarks.Parse(streamReader.ReadToEnd().AsMemory());
+		}
+		catch
+		{
+			approach.changed = true;
+		}
+		BookmarkRoots roots;
+		using (FileStream fileStream = new(list[0], FileMode.Open))
+		{
+			roots = JsonSerializer.Deserialize<BookmarksFile>(fileStream).roots;
+		}
+		approach.parent = new();
+		approach.entryKey = new();
+		roots.Visit(new Action<string, BookmarkNode>(approach.Collect));
+		long ticks = DateTime.UtcNow.Ticks;
+		foreach (Record item in approach.bookmarks.urls)
+		{
+			foreach (Entry item_approach in item.entries)
+			{
+				if (item_approach.seen)
+				{
+					if (item_approach.modifiedTicks >= 0L)
+					{
+						item_approach.modifiedTicks = -93L;
+						approach.changed = true;
+					}
+				}
+				else if (item_approach.modifiedTicks < 0L)
+				{
+					item_approach.modifiedTicks = ticks;
+					approach.changed = true;
+				}
+			}
+		}
+		if (approach.changed)
+		{
+			StringBuilder b = new();
+			approach.bookmarks.Write(b);
+			Directory.CreateDirectory(text);
+			using (StreamWriter writer = new(text2, false, new UTF8Encoding(true)))
+			{
+				writer.Write(b);
+			}
+			StringBuilder multiple = new();
+			StringBuilder removed = new();
+			foreach (Record urlsItem in approach.bookmarks.urls)
+			{
+				length = 0u;
+				foreach (Entry item_approach in urlsItem.entries)
+				{
+					if (item_approach.modifiedTicks < 0L)
+					{
+						length++;
+					}
+				}
+				if (length > 1u)
+				{
+					urlsItem.Write(multiple);
+				}
+				else if (length == 0u)
+				{
+					urlsItem.Write(removed);
+				}
+			}
+			write_to_file(text, ResourceLoader.GetString(1912739743), multiple);
+			write_to_file(text, ResourceLoader.GetString(1912739836), removed);
+		}
+		new Process
+		{
+			StartInfo = new ProcessStartInfo(list[2])
+		}.Start();
+	}
+
+	private static void write_to_file(string directory, string fileName, StringBuilder content)
+	{
+		MemoryStream memoryStream = new();
+		{
+			using StreamWriter streamWriter = new(memoryStream, new UTF8Encoding(true), -1, true);
+			streamWriter.Write(content);
+		}
+		memoryStream.Position = 0L;
+		string text = Path.Combine(directory, fileName);
+		try
+		{
+			if (new FileInfo(text).Length == memoryStream.Length)
+			{
+				MemoryStream memoryStream2 = new((int)memoryStream.Length);
+				using (FileStream source = new(text, FileMode.Open, FileAccess.Read))
+				{
+					source.CopyTo(memoryStream2);
+				}
+				memoryStream.TryGetBuffer(out var newBuffer);
+				memoryStream2.TryGetBuffer(out var oldBuffer);
+				if (oldBuffer.SequenceEqual(newBuffer))
+				{
+					return;
+				}
+			}
+		}
+		catch
+		{
+		}
+		using FileStream fileStream2 = new(text, FileMode.Create, FileAccess.Write);
+		memoryStream.CopyTo(fileStream2);
+	}
+
+	private sealed class BookmarkNode
+	{
+		private BookmarkNode[] myChildrenPtr;
+
+		private string myDateAddedPtr;
+
+		private string myDateLastUsedPtr;
+
+		private string myDateModifiedPtr;
+
+		private string myGuidPtr;
+
+		private string myIdPtr;
+
+		private string myNamePtr;
+
+		private string myTypePtr;
+
+		private string myUrlPtr;
+
+		public BookmarkNode[] children
+		{
+			get => myChildrenPtr;
+			set => myChildrenPtr = value;
+		}
+
+		public string date_added
+		{
+			get => myDateAddedPtr;
+			set => myDateAddedPtr = value;
+		}
+
+		public string date_last_used
+		{
+			get => myDateLastUsedPtr;
+			set => myDateLastUsedPtr = value;
+		}
+
+		public string date_modified
+		{
+			get => myDateModifiedPtr;
+			set => myDateModifiedPtr = value;
+		}
+
+		public string guid
+		{
+			get => myGuidPtr;
+			set => myGuidPtr = value;
+		}
+
+		public string id
+		{
+			get => myIdPtr;
+			set => myIdPtr = value;
+		}
+
+		public string name
+		{
+			get => myNamePtr;
+			set => myNamePtr = value;
+		}
+
+		public string type
+		{
+			get => myTypePtr;
+			set => myTypePtr = value;
+		}
+
+		public string url
+		{
+			get => myUrlPtr;
+			set => myUrlPtr = value;
+		}
+
+		public void Visit(
+			string path,
+			Action<string, BookmarkNode> callback
+		)
+		{
+			path += ResourceLoader.GetString(1912739469);
+			path += name;
+			if (url != null)
+			{
+				callback.Invoke(path, this);
+				return;
+			}
+			foreach (BookmarkNode child in children)
+			{
+				child.Visit(path, callback);
+			}
+		}
+	}
+
+	private sealed class UrlCollector
+	{
+		public Record parent;
+
+		public BookmarkFile bookmarks;
+
+		public bool changed;
+
+		public Entry entryKey;
+
+		internal void Collect(string path, BookmarkNode node)
+		{
+			parent.header = node.url.AsMemory();
+			if (!bookmarks.urls.TryGetValue(parent, out var value))
+			{
+				value = new Record
+				{
+					header = parent.header
+				};
+				bookmarks.urls.Add(value);
+				changed = true;
+			}
+			entryKey.text = path.AsMemory();
+			if (!value.entries.TryGetValue(entryKey, out var value2))
+			{
+				value2 = new Entry
+				{
+					text = entryKey.text
+				};
+				value.entries.Add(value2);
+				changed = true;
+			}
+			value2.seen = true;
+		}
+	}
+
+	private sealed class BookmarksFile
+	{
+		private string checksumPtr;
+
+		private BookmarkRoots rootsPtr;
+
+		private string sync_metadataPtr;
+
+		public string checksum
+		{
+			get => checksumPtr;
+			set => checksumPtr = value;
+		}
+
+		public BookmarkRoots roots
+		{
+			get => rootsPtr;
+			set => rootsPtr = value;
+		}
+
+		public string sync_metadata
+		{
+			get => sync_metadataPtr;
+			set => sync_metadataPtr = value;
+		}
+	}
+
+	private sealed class BookmarkRoots
+	{
+		private BookmarkNode bookmarkBarPtr;
+
+		private BookmarkNode otherPtr;
+
+		private BookmarkNode syncedPtr;
+
+		public BookmarkNode bookmark_bar
+		{
+			get => bookmarkBarPtr;
+			set => bookmarkBarPtr = value;
+		}
+
+		public BookmarkNode other
+		{
+			get => otherPtr;
+			set => otherPtr = value;
+		}
+
+		public BookmarkNode synced
+		{
+			get => syncedPtr;
+			set => syncedPtr = value;
+		}
+
+		public void Visit(
+			Action<string, BookmarkNode> callback
+		)
+		{
+			bookmark_bar.Visit(string.Empty, callback);
+			other.Visit(string.Empty, callback);
+			synced.Visit(string.Empty, callback);
+		}
+	}
+
+	private sealed class Record : IComparable<Record>
+	{
+		public ReadOnlyMemory<char> header;
+
+		public SortedSet<Entry> entries = [];
+
+		public Record()
+		{
+		}
+
+		public void Write(StringBuilder b)
+		{
+			b.Append(header);
+			b.Append('\r');
+			b.Append('\n');
+			foreach (Entry item in entries)
+			{
+				item.Write(b);
+				b.Append('\r');
+				b.Append('\n');
+			}
+			b.Append('\r');
+			b.Append('\n');
+		}
+
+		public int CompareTo(Record V)
+		{
+			return header.Span.CompareTo(V.header.Span, StringComparison.InvariantCulture);
+		}
+
+		public void Parse(ReadOnlyMemory<char> trace)
+		{
+			int num = trace.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
+			if (num <= 0)
+			{
+				throw new Exception();
+			}
+			header = trace.Slice(0, num);
+			trace = trace.Slice(num + 2);
+			while (true)
+			{
+				num = trace.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
+				if (num <= 0)
+				{
+					AddEntry(in trace);
+					break;
+				}
+				ReadOnlyMemory<char> trace2 = trace.Slice(0, num);
+				AddEntry(in trace2);
+				trace = trace.Slice(num + 2);
+			}
+		}
+
+		private void AddEntry(in ReadOnlyMemory<char> trace)
+		{
+			Entry item = new();
+			item.Parse(in trace);
+			if (!entries.Add(item))
+			{
+				throw new Exception();
+			}
+		}
+	}
+
+	private sealed class Entry : IComparable<Entry>
+	{
+		public ReadOnlyMemory<char> text;
+
+		public long modifiedTicks;
+
+		public bool seen;
+
+		public int CompareTo(Entry V)
+		{
+			return text.Span.CompareTo(V.text.Span, StringComparison.InvariantCulture);
+		}
+
+		public void Write(StringBuilder b)
+		{
+			if (modifiedTicks >= 0)
+			{
+				b.Append(ResourceLoader.GetString(1912739517));
+				b.Append(new DateTime(modifiedTicks, DateTimeKind.Utc).ToString(ResourceLoader.GetString(1912739496), CultureInfo.InvariantCulture));
+			}
+			b.Append(text);
+		}
+
+		public void Parse(in ReadOnlyMemory<char> trace)
+		{
+			ReadOnlySpan<char> readOnlySpan = trace.Span;
+			if (readOnlySpan.StartsWith(ResourceLoader.GetString(1912739517).AsSpan()))
+			{
+				if (DateTime.TryParseExact(readOnlySpan.Slice(6, 10), ResourceLoader.GetString(1912739482), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+				{
+					modifiedTicks = result.Ticks;
+				}
+				else
+				{
+					throw new Exception();
+				}
+				text = trace.Slice(17);
+				return;
+			}
+			modifiedTicks = -93L;
+			text = trace;
+		}
+	}
+}

@@ -1,0 +1,4 @@
+interface ILoadable
+{
+    void Execute();
+}
