@@ -18,7 +18,6 @@ public static class CommandLineParser
                 {
                     if (cmd.Length > 1)
                         throw new E();
-                    sb.Append(' ');
                     list.Add(sb.ToString());
                     sb.Clear();
                 }
@@ -27,6 +26,7 @@ public static class CommandLineParser
             }
             else if (sb.Length > 0)
             {
+                sb.Append(' ');
                 sb.Append(cmd);
             }
             else
