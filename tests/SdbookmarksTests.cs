@@ -31,10 +31,12 @@ public class SdbookmarksTests : IDisposable
 
     private static void Run(params string[] args) => typeof(CommandLineParser).Assembly.EntryPoint.Invoke(null, [args]);
 
+    private DateTime Written(string name) => File.GetLastWriteTimeUtc(Path.Combine(Out, name));
+
     private DateTime Touch(string name)
     {
         File.SetLastWriteTimeUtc(Path.Combine(Out, name), new DateTime(2000, 1, 1));
-        return File.GetLastWriteTimeUtc(Path.Combine(Out, name));
+        return Written(name);
     }
 
     [Fact]
@@ -54,7 +56,7 @@ public class SdbookmarksTests : IDisposable
         Run(Json, Out, "true");
         DateTime record = Touch("bookmarks.txt");
         Run(Json, Out, "true");
-        Assert.Equal(record, File.GetLastWriteTimeUtc(Path.Combine(Out, "bookmarks.txt")));
+        Assert.Equal(record, Written("bookmarks.txt"));
 
         DateTime multiple = Touch("multiple.txt");
         WriteBookmarks(false);
@@ -62,7 +64,7 @@ public class SdbookmarksTests : IDisposable
         string removed = Docs.Replace("/Bookmarks bar/Folder", $"[del] {DateTime.UtcNow:yyyy-MM-dd} /Bookmarks bar/Folder");
         Assert.Equal(removed + Twice, Read("bookmarks.txt"));
         Assert.Equal(removed, Read("removed.txt"));
-        Assert.Equal(multiple, File.GetLastWriteTimeUtc(Path.Combine(Out, "multiple.txt")));
+        Assert.Equal(multiple, Written("multiple.txt"));
 
         WriteBookmarks(true);
         Run(Json, Out, "true");
