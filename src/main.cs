@@ -22,7 +22,7 @@ public static class CommandLineParser
                     sb.Clear();
                 }
                 else
-                    global::V.n(sb, cmd, 1); // opening quote
+                    sb.Append(cmd, 1, cmd.Length - 1); // opening quote
             }
             else if (sb.Length > 0)
             {
