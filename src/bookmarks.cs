@@ -40,87 +40,87 @@ sealed class BookmarkFile
 
 	private static void Main(string[] args)
 	{
-		UrlCollector approach = new();
+		UrlCollector collector = new();
 		List<string> list = CommandLineParser.SplitArguments<Exception>(args);
 		if (list.Count != 3)
 		{
 			Console.WriteLine(ResourceLoader.GetString(1912739561));
 			return;
 		}
-		approach.bookmarks = new();
-		string text = list[1];
-		uint length;
-		string text2 = Path.Combine(text, ResourceLoader.GetString(1912739763));
-		approach.changed = false;
+		collector.bookmarks = new();
+		string folder = list[1];
+		uint livePaths;
+		string recordPath = Path.Combine(folder, ResourceLoader.GetString(1912739763));
+		collector.changed = false;
 		try
 		{
-			using StreamReader streamReader = new(text2, Encoding.UTF8, true);
-			approach.bookmarks.Parse(streamReader.ReadToEnd().AsMemory());
+			using StreamReader streamReader = new(recordPath, Encoding.UTF8, true);
+			collector.bookmarks.Parse(streamReader.ReadToEnd().AsMemory());
 		}
 		catch
 		{
-			approach.changed = true;
+			collector.changed = true;
 		}
 		BookmarkRoots roots;
 		using (FileStream fileStream = new(list[0], FileMode.Open))
 		{
 			roots = JsonSerializer.Deserialize<BookmarksFile>(fileStream).roots;
 		}
-		approach.parent = new();
-		approach.entryKey = new();
-		roots.Visit(new Action<string, BookmarkNode>(approach.Collect));
+		collector.recordKey = new();
+		collector.entryKey = new();
+		roots.Visit(collector.Collect);
 		long ticks = DateTime.UtcNow.Ticks;
-		foreach (Record item in approach.bookmarks.urls)
+		foreach (Record item in collector.bookmarks.urls)
 		{
-			foreach (Entry item_approach in item.entries)
+			foreach (Entry entry in item.entries)
 			{
-				if (item_approach.seen)
+				if (entry.seen)
 				{
-					if (item_approach.modifiedTicks >= 0L)
+					if (entry.modifiedTicks >= 0L)
 					{
-						item_approach.modifiedTicks = -93L;
-						approach.changed = true;
+						entry.modifiedTicks = -93L;
+						collector.changed = true;
 					}
 				}
-				else if (item_approach.modifiedTicks < 0L)
+				else if (entry.modifiedTicks < 0L)
 				{
-					item_approach.modifiedTicks = ticks;
-					approach.changed = true;
+					entry.modifiedTicks = ticks;
+					collector.changed = true;
 				}
 			}
 		}
-		if (approach.changed)
+		if (collector.changed)
 		{
 			StringBuilder b = new();
-			approach.bookmarks.Write(b);
-			Directory.CreateDirectory(text);
-			using (StreamWriter writer = new(text2, false, new UTF8Encoding(true)))
+			collector.bookmarks.Write(b);
+			Directory.CreateDirectory(folder);
+			using (StreamWriter writer = new(recordPath, false, new UTF8Encoding(true)))
 			{
 				writer.Write(b);
 			}
 			StringBuilder multiple = new();
 			StringBuilder removed = new();
-			foreach (Record urlsItem in approach.bookmarks.urls)
+			foreach (Record urlsItem in collector.bookmarks.urls)
 			{
-				length = 0u;
-				foreach (Entry item_approach in urlsItem.entries)
+				livePaths = 0u;
+				foreach (Entry entry in urlsItem.entries)
 				{
-					if (item_approach.modifiedTicks < 0L)
+					if (entry.modifiedTicks < 0L)
 					{
-						length++;
+						livePaths++;
 					}
 				}
-				if (length > 1u)
+				if (livePaths > 1u)
 				{
 					urlsItem.Write(multiple);
 				}
-				else if (length == 0u)
+				else if (livePaths == 0u)
 				{
 					urlsItem.Write(removed);
 				}
 			}
-			write_to_file(text, ResourceLoader.GetString(1912739743), multiple);
-			write_to_file(text, ResourceLoader.GetString(1912739836), removed);
+			write_to_file(folder, ResourceLoader.GetString(1912739743), multiple);
+			write_to_file(folder, ResourceLoader.GetString(1912739836), removed);
 		}
 		new Process
 		{
@@ -256,7 +256,7 @@ sealed class BookmarkFile
 
 	private sealed class UrlCollector
 	{
-		public Record parent;
+		public Record recordKey;
 
 		public BookmarkFile bookmarks;
 
@@ -266,27 +266,27 @@ sealed class BookmarkFile
 
 		internal void Collect(string path, BookmarkNode node)
 		{
-			parent.header = node.url.AsMemory();
-			if (!bookmarks.urls.TryGetValue(parent, out var value))
+			recordKey.header = node.url.AsMemory();
+			if (!bookmarks.urls.TryGetValue(recordKey, out var record))
 			{
-				value = new Record
+				record = new Record
 				{
-					header = parent.header
+					header = recordKey.header
 				};
-				bookmarks.urls.Add(value);
+				bookmarks.urls.Add(record);
 				changed = true;
 			}
 			entryKey.text = path.AsMemory();
-			if (!value.entries.TryGetValue(entryKey, out var value2))
+			if (!record.entries.TryGetValue(entryKey, out var entry))
 			{
-				value2 = new Entry
+				entry = new Entry
 				{
 					text = entryKey.text
 				};
-				value.entries.Add(value2);
+				record.entries.Add(entry);
 				changed = true;
 			}
-			value2.seen = true;
+			entry.seen = true;
 		}
 	}
 
