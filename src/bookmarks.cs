@@ -19,22 +19,22 @@ sealed class BookmarkFile
 		}
 	}
 
-	public void Parse(ReadOnlyMemory<char> trace)
+	public void Parse(ReadOnlyMemory<char> input)
 	{
 		while (true)
 		{
-			int index = trace.Span.IndexOf(ResourceLoader.GetString(1912739580).AsSpan());
+			int index = input.Span.IndexOf(ResourceLoader.GetString(1912739580).AsSpan());
 			if (index < 0)
 			{
 				break;
 			}
 			Record item = new();
-			item.Parse(trace.Slice(0, index));
+			item.Parse(input.Slice(0, index));
 			if (!urls.Add(item))
 			{
 				throw new Exception();
 			}
-			trace = trace.Slice(index + 4);
+			input = input.Slice(index + 4);
 		}
 	}
 
@@ -378,38 +378,37 @@ sealed class BookmarkFile
 			b.Append('\n');
 		}
 
-		public int CompareTo(Record V)
+		public int CompareTo(Record other)
 		{
-			return header.Span.CompareTo(V.header.Span, StringComparison.InvariantCulture);
+			return header.Span.CompareTo(other.header.Span, StringComparison.InvariantCulture);
 		}
 
-		public void Parse(ReadOnlyMemory<char> trace)
+		public void Parse(ReadOnlyMemory<char> input)
 		{
-			int num = trace.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
-			if (num <= 0)
+			int index = input.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
+			if (index <= 0)
 			{
 				throw new Exception();
 			}
-			header = trace.Slice(0, num);
-			trace = trace.Slice(num + 2);
+			header = input.Slice(0, index);
+			input = input.Slice(index + 2);
 			while (true)
 			{
-				num = trace.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
-				if (num <= 0)
+				index = input.Span.IndexOf(ResourceLoader.GetString(1912739461).AsSpan());
+				if (index <= 0)
 				{
-					AddEntry(in trace);
+					AddEntry(in input);
 					break;
 				}
-				ReadOnlyMemory<char> trace2 = trace.Slice(0, num);
-				AddEntry(in trace2);
-				trace = trace.Slice(num + 2);
+				AddEntry(input.Slice(0, index));
+				input = input.Slice(index + 2);
 			}
 		}
 
-		private void AddEntry(in ReadOnlyMemory<char> trace)
+		private void AddEntry(in ReadOnlyMemory<char> input)
 		{
 			Entry item = new();
-			item.Parse(in trace);
+			item.Parse(in input);
 			if (!entries.Add(item))
 			{
 				throw new Exception();
@@ -425,9 +424,9 @@ sealed class BookmarkFile
 
 		public bool seen;
 
-		public int CompareTo(Entry V)
+		public int CompareTo(Entry other)
 		{
-			return text.Span.CompareTo(V.text.Span, StringComparison.InvariantCulture);
+			return text.Span.CompareTo(other.text.Span, StringComparison.InvariantCulture);
 		}
 
 		public void Write(StringBuilder b)
@@ -440,12 +439,12 @@ sealed class BookmarkFile
 			b.Append(text);
 		}
 
-		public void Parse(in ReadOnlyMemory<char> trace)
+		public void Parse(in ReadOnlyMemory<char> input)
 		{
-			ReadOnlySpan<char> readOnlySpan = trace.Span;
-			if (readOnlySpan.StartsWith(ResourceLoader.GetString(1912739517).AsSpan()))
+			ReadOnlySpan<char> span = input.Span;
+			if (span.StartsWith(ResourceLoader.GetString(1912739517).AsSpan()))
 			{
-				if (DateTime.TryParseExact(readOnlySpan.Slice(6, 10), ResourceLoader.GetString(1912739482), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+				if (DateTime.TryParseExact(span.Slice(6, 10), ResourceLoader.GetString(1912739482), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
 				{
 					modifiedTicks = result.Ticks;
 				}
@@ -453,11 +452,11 @@ sealed class BookmarkFile
 				{
 					throw new Exception();
 				}
-				text = trace.Slice(17);
+				text = input.Slice(17);
 				return;
 			}
 			modifiedTicks = -93L;
-			text = trace;
+			text = input;
 		}
 	}
 }
