@@ -163,76 +163,76 @@ sealed class BookmarkFile
 
 	private sealed class BookmarkNode
 	{
-		private BookmarkNode[] myChildrenPtr;
+		private BookmarkNode[] myChildren;
 
-		private string myDateAddedPtr;
+		private string myDateAdded;
 
-		private string myDateLastUsedPtr;
+		private string myDateLastUsed;
 
-		private string myDateModifiedPtr;
+		private string myDateModified;
 
-		private string myGuidPtr;
+		private string myGuid;
 
-		private string myIdPtr;
+		private string myId;
 
-		private string myNamePtr;
+		private string myName;
 
-		private string myTypePtr;
+		private string myType;
 
-		private string myUrlPtr;
+		private string myUrl;
 
 		public BookmarkNode[] children
 		{
-			get => myChildrenPtr;
-			set => myChildrenPtr = value;
+			get => myChildren;
+			set => myChildren = value;
 		}
 
 		public string date_added
 		{
-			get => myDateAddedPtr;
-			set => myDateAddedPtr = value;
+			get => myDateAdded;
+			set => myDateAdded = value;
 		}
 
 		public string date_last_used
 		{
-			get => myDateLastUsedPtr;
-			set => myDateLastUsedPtr = value;
+			get => myDateLastUsed;
+			set => myDateLastUsed = value;
 		}
 
 		public string date_modified
 		{
-			get => myDateModifiedPtr;
-			set => myDateModifiedPtr = value;
+			get => myDateModified;
+			set => myDateModified = value;
 		}
 
 		public string guid
 		{
-			get => myGuidPtr;
-			set => myGuidPtr = value;
+			get => myGuid;
+			set => myGuid = value;
 		}
 
 		public string id
 		{
-			get => myIdPtr;
-			set => myIdPtr = value;
+			get => myId;
+			set => myId = value;
 		}
 
 		public string name
 		{
-			get => myNamePtr;
-			set => myNamePtr = value;
+			get => myName;
+			set => myName = value;
 		}
 
 		public string type
 		{
-			get => myTypePtr;
-			set => myTypePtr = value;
+			get => myType;
+			set => myType = value;
 		}
 
 		public string url
 		{
-			get => myUrlPtr;
-			set => myUrlPtr = value;
+			get => myUrl;
+			set => myUrl = value;
 		}
 
 		public void Visit(
@@ -292,55 +292,55 @@ sealed class BookmarkFile
 
 	private sealed class BookmarksFile
 	{
-		private string checksumPtr;
+		private string myChecksum;
 
-		private BookmarkRoots rootsPtr;
+		private BookmarkRoots myRoots;
 
-		private string sync_metadataPtr;
+		private string mySyncMetadata;
 
 		public string checksum
 		{
-			get => checksumPtr;
-			set => checksumPtr = value;
+			get => myChecksum;
+			set => myChecksum = value;
 		}
 
 		public BookmarkRoots roots
 		{
-			get => rootsPtr;
-			set => rootsPtr = value;
+			get => myRoots;
+			set => myRoots = value;
 		}
 
 		public string sync_metadata
 		{
-			get => sync_metadataPtr;
-			set => sync_metadataPtr = value;
+			get => mySyncMetadata;
+			set => mySyncMetadata = value;
 		}
 	}
 
 	private sealed class BookmarkRoots
 	{
-		private BookmarkNode bookmarkBarPtr;
+		private BookmarkNode myBookmarkBar;
 
-		private BookmarkNode otherPtr;
+		private BookmarkNode myOther;
 
-		private BookmarkNode syncedPtr;
+		private BookmarkNode mySynced;
 
 		public BookmarkNode bookmark_bar
 		{
-			get => bookmarkBarPtr;
-			set => bookmarkBarPtr = value;
+			get => myBookmarkBar;
+			set => myBookmarkBar = value;
 		}
 
 		public BookmarkNode other
 		{
-			get => otherPtr;
-			set => otherPtr = value;
+			get => myOther;
+			set => myOther = value;
 		}
 
 		public BookmarkNode synced
 		{
-			get => syncedPtr;
-			set => syncedPtr = value;
+			get => mySynced;
+			set => mySynced = value;
 		}
 
 		public void Visit(
