@@ -7,10 +7,6 @@ sealed class BookmarkFile
 {
 	private SortedSet<Record> urls = [];
 
-	public BookmarkFile()
-	{
-	}
-
 	public void Write(StringBuilder b)
 	{
 		foreach (Record record in urls)
@@ -358,10 +354,6 @@ sealed class BookmarkFile
 		public ReadOnlyMemory<char> header;
 
 		public SortedSet<Entry> entries = [];
-
-		public Record()
-		{
-		}
 
 		public void Write(StringBuilder b)
 		{
