@@ -126,24 +126,24 @@ sealed class BookmarkFile
 
 	private static void write_to_file(string directory, string fileName, StringBuilder content)
 	{
-		MemoryStream memoryStream = new();
+		MemoryStream newStream = new();
 		{
-			using StreamWriter streamWriter = new(memoryStream, new UTF8Encoding(true), -1, true);
+			using StreamWriter streamWriter = new(newStream, new UTF8Encoding(true), -1, true);
 			streamWriter.Write(content);
 		}
-		memoryStream.Position = 0L;
-		string text = Path.Combine(directory, fileName);
+		newStream.Position = 0L;
+		string path = Path.Combine(directory, fileName);
 		try
 		{
-			if (new FileInfo(text).Length == memoryStream.Length)
+			if (new FileInfo(path).Length == newStream.Length)
 			{
-				MemoryStream memoryStream2 = new((int)memoryStream.Length);
-				using (FileStream source = new(text, FileMode.Open, FileAccess.Read))
+				MemoryStream oldStream = new((int)newStream.Length);
+				using (FileStream source = new(path, FileMode.Open, FileAccess.Read))
 				{
-					source.CopyTo(memoryStream2);
+					source.CopyTo(oldStream);
 				}
-				memoryStream.TryGetBuffer(out var newBuffer);
-				memoryStream2.TryGetBuffer(out var oldBuffer);
+				newStream.TryGetBuffer(out var newBuffer);
+				oldStream.TryGetBuffer(out var oldBuffer);
 				if (oldBuffer.SequenceEqual(newBuffer))
 				{
 					return;
@@ -153,8 +153,8 @@ sealed class BookmarkFile
 		catch
 		{
 		}
-		using FileStream fileStream2 = new(text, FileMode.Create, FileAccess.Write);
-		memoryStream.CopyTo(fileStream2);
+		using FileStream target = new(path, FileMode.Create, FileAccess.Write);
+		newStream.CopyTo(target);
 	}
 
 	private sealed class BookmarkNode
